@@ -30,6 +30,8 @@ namespace MailGenDotNet {
         private Crypto crypto = new Crypto();
 
         private bool _isDispose = false;
+        [ThreadStatic]
+        private static bool noValidarCertificado;
         #endregion
         #region Metodos Publicos
 
@@ -60,8 +62,9 @@ namespace MailGenDotNet {
                     try {
                         #region Para No Validar Certificado
                         if (usarssl) {
+                            noValidarCertificado = !validarcertificadodigital;
                             ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) {
-                                return ((sslPolicyErrors == SslPolicyErrors.None || !validarcertificadodigital));
+                                return ((sslPolicyErrors == SslPolicyErrors.None || noValidarCertificado));
                             };
                         }
                         #endregion
@@ -135,7 +138,7 @@ namespace MailGenDotNet {
                     } finally {
                         if (usarssl) {
                             //Resetear para propositos futuros 
-                            ServicePointManager.ServerCertificateValidationCallback = null;
+                            noValidarCertificado = false;
                         }
                     }
                 }

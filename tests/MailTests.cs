@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Mail;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -126,12 +127,35 @@ public class MailTests : MessageStore {
         X509Certificate2 certificado = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
         int puerto = iniciarServidor(certificado);
-        Assert.Equal(0, enviar(puerto, ssl: true));
+        Func<bool> aceptaOtraConexion = () => {
+            try {
+                new SmtpClient("127.0.0.1", puerto) { EnableSsl = true }.Send("de@prueba.com", "para@prueba.com", "otro", "otro");
+                return true;
+            } catch (AuthenticationException) {
+                return false;
+            }
+        };
+        bool aceptada = true;
+        long otro = -1;
+        Thread hilo = new Thread(() => {
+            aceptada = aceptaOtraConexion();
+            otro = enviar(puerto, ssl: true, validar: true);
+        });
+        AdjuntosConGancho adjuntos = new AdjuntosConGancho { gancho = () => { hilo.Start(); hilo.Join(); } };
+        Assert.Equal(0, enviar(puerto, adjuntos: adjuntos, ssl: true));
         Assert.True(seguro);
-        Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+        Assert.False(aceptada);
+        Assert.Equal(666, otro);
+        Assert.False(aceptaOtraConexion());
         Assert.Equal(666, enviar(puerto, ssl: true, validar: true));
         Assert.Single(recibidos);
-        Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+    }
+
+    //Corre el gancho en medio de enviarCorreo, cuando este lee los adjuntos
+    private class AdjuntosConGancho : ArrayList {
+        public Action gancho;
+
+        public override int Count { get { gancho?.Invoke(); gancho = null; return base.Count; } }
     }
 
     [Theory]
