@@ -71,17 +71,17 @@ namespace MailGenDotNet {
                         mensajeCorreo.From = new MailAddress(from);
                         //En el campo to, se puede enviar varios e-mail separados por ';'
                         if (!string.IsNullOrEmpty(to)) {
-                            foreach (string s1 in to.Split(new char[] {';'})) {
+                            foreach (string s1 in to.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
                                 mensajeCorreo.To.Add(s1);
                             }
                         }
                         //En el campo cc, se puede enviar varios e-mail separados por ';'
                         if (!string.IsNullOrEmpty(cc)) {
-                            foreach (string s2 in cc.Split(new char[] {';'})) {
+                            foreach (string s2 in cc.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
                                 mensajeCorreo.CC.Add(s2);
                             }
                         }
-                        mensajeCorreo.Subject = subject.Trim();
+                        mensajeCorreo.Subject = subject?.Trim();
                         if (!string.IsNullOrEmpty(mailPriority)) {
                             if (mailPriority.ToLower() == "high") {
                                 mensajeCorreo.Priority = MailPriority.High;

@@ -74,7 +74,7 @@ public class MailTests : MessageStore {
         BasicConfigurator.Configure(LogManager.GetRepository(typeof(Mail).Assembly), memoria);
         ArrayList adjuntos = new ArrayList { Attachment.CreateAttachmentFromString("hola", "adjunto.txt"), null };
         long codigo = -1;
-        mail.enviarCorreo("de@prueba.com", "a@prueba.com;b@prueba.com", "c@prueba.com;d@prueba.com", "  Asunto  ", "<b>hola</b>", true, "HIGH", adjuntos,
+        mail.enviarCorreo("de@prueba.com", "a@prueba.com;b@prueba.com;", "c@prueba.com; d@prueba.com; ", "  Asunto  ", "<b>hola</b>", true, "HIGH", adjuntos,
             "127.0.0.1", puerto, false, false, false, null, null, null, ref codigo, ref mensaje);
         Assert.Equal(0, codigo);
         Assert.Equal("Correo Enviado", mensaje);
