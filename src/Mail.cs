@@ -71,14 +71,14 @@ namespace MailGenDotNet {
                         mensajeCorreo.From = new MailAddress(from);
                         //En el campo to, se puede enviar varios e-mail separados por ';'
                         if (!string.IsNullOrEmpty(to)) {
-                            foreach (string s1 in to.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
-                                mensajeCorreo.To.Add(s1);
+                            foreach (string direccion in to.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
+                                mensajeCorreo.To.Add(direccion);
                             }
                         }
                         //En el campo cc, se puede enviar varios e-mail separados por ';'
                         if (!string.IsNullOrEmpty(cc)) {
-                            foreach (string s2 in cc.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
-                                mensajeCorreo.CC.Add(s2);
+                            foreach (string direccion in cc.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
+                                mensajeCorreo.CC.Add(direccion);
                             }
                         }
                         mensajeCorreo.Subject = subject?.Trim();
