@@ -64,7 +64,7 @@ namespace MailGenDotNet {
                         if (usarssl) {
                             noValidarCertificado = !validarcertificadodigital;
                             ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) {
-                                return ((sslPolicyErrors == SslPolicyErrors.None || noValidarCertificado));
+                                return sslPolicyErrors == SslPolicyErrors.None || noValidarCertificado;
                             };
                         }
                         #endregion
@@ -99,7 +99,7 @@ namespace MailGenDotNet {
 
                         if (attachments != null) {
                             for (int i = 0; i < attachments.Count; i++) {
-                                if ((Attachment)attachments [i] != null) {
+                                if (attachments [i] != null) {
                                     mensajeCorreo.Attachments.Add((Attachment)attachments [i]);
                                 }
                             }
